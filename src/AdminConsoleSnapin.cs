@@ -209,6 +209,7 @@ namespace Ui.Mmc
             // initialization that failed before they were assigned.
             _productLiteContainer?.Dispose();
             _startupContext?.Dispose();
+            _stripLiteContainer.Dispose();
             _eventLogLogger?.Dispose();
             base.Shutdown();
         }

@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.IO;
 using Ui.Mmc;
 using Xunit;
 
@@ -13,5 +14,11 @@ public class SnapInTests
         Assert.Equal(2, snapIn.LargeImages.Count);
         Assert.Equal(Color.FromArgb(0, 128, 128), snapIn.SmallImages.TransparentColor);
         Assert.Equal(Color.FromArgb(0, 128, 128), snapIn.LargeImages.TransparentColor);
+    }
+
+    [Fact]
+    public void FailedInitializationShutsDownWithoutAnotherException()
+    {
+        Assert.Throws<FileNotFoundException>(() => AdminConsoleSnapin.Main(new[] { typeof(AdminConsoleSnapin).AssemblyQualifiedName }));
     }
 }
